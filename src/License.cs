@@ -371,7 +371,7 @@ namespace LicenseNS
 				var licenseCheckSum = buildEncryptedLicenseCheckSum(licenseKey, encryptedSoftwareHardwareID);
 
 				String destination = licenseFileDest != null ? licenseFileDest : LICENSEFILE;
-				if (serverCheckSum.Equals (licenseCheckSum)) {
+				if (licenseCheckSum.Equals (serverCheckSum)) {
 					string now = Util.getTimeStampString ();
 					if(createFile){
 					writeLicenseFile(destination, licenseKey, serverCheckSum, encryptedSoftwareHardwareID, now);
