@@ -14,8 +14,9 @@ namespace Example
 			case "check":
 				Console.WriteLine (License.CheckLicense (args [1], args [2], args [3]));
 				License l = License.Instance;
-				if (l.getLicenseKey () != null) {
-					Console.WriteLine ("Key: " + l.getLicenseKey ());
+				String key = l.getLicenseKey ();
+				if (key != null) {
+					Console.WriteLine ("Key: " + key);
 					Console.WriteLine ("Activation date: " + l.getActivationDate ());
 					Console.WriteLine ("End date: " + l.LicenseEndDate);
 					Console.WriteLine ("Days left: " + l.getDaysLeft ());
