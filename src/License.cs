@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Management;
 using System.Text.RegularExpressions;
 using System.Globalization;
-using System.Xml.Serialization;
 
 using EnvironmentVariables;
 using License.TELVOTRORegistrationService;
