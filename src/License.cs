@@ -433,7 +433,6 @@ namespace LicenseNS
 		public void InvalidateLicense()
 		{
 			String licenseKey = this.getLicenseKey();
-			DateTime now = Now;
 
 			if (licenseKey != null) {
 				try{
