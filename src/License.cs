@@ -827,8 +827,8 @@ namespace LicenseNS
 			if (SYSID3 == null) {
 				try {
 					ManagementClass managClass = new ManagementClass ("Win32_NetworkAdapterConfiguration");
-					ManagementObjectCollection manageObjOmj = managClass.GetInstances ();
-					foreach (ManagementObject managObj in manageObjOmj) {
+					ManagementObjectCollection managCollec = managClass.GetInstances ();
+					foreach (ManagementObject managObj in managCollec) {
 						if (managObj != null && managObj ["MacAddress"] != null) {
 							SYSID3 = managObj ["MacAddress"].ToString ().Replace (":", "");
 							if (SYSID3 != string.Empty) {
